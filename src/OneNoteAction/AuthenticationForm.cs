@@ -119,8 +119,8 @@ namespace OneNoteAction
             {
 
                 // The substring is taken from the original URL, not the lower-cased one, so the
-                // token keeps its case.
-                var accessToken = url.ToString().Substring("https://login.microsoftonline.com/common/oauth2/nativeclient#access_token".Length );
+                // token keeps its case. It starts at the '#', after which ParseQueryString reads.
+                var accessToken = url.ToString().Substring("https://login.microsoftonline.com/common/oauth2/nativeclient".Length );
                     accessToken = ParseQueryString(accessToken)["access_token"];
                 AccessToken = accessToken;
                 isParse = true;

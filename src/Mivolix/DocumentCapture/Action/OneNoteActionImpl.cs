@@ -185,7 +185,7 @@ namespace Mivolix.DocumentCapture.Action
             //--------------------
             //  レスポンスの判定
             //--------------------
-            request.GetResponse();
+            request.GetResponse().Close();
         }
 
         private static string CreateMimeMessageFilePart(int index, string filename)
@@ -213,7 +213,6 @@ namespace Mivolix.DocumentCapture.Action
             // Progress spans all files in every batch. With 4 files, the third file starts at 50
             // and each file covers 25 points.
             int currentPercentage = (index - 1) * 100 / files.Count;
-            double oneFilePercentage = 100.0 / files.Count;
             int nextPercentage = currentPercentage;
 
             if (progressChanged != null)
@@ -232,8 +231,9 @@ namespace Mivolix.DocumentCapture.Action
                     reqStream.Write(buf, 0, read);
                     total += read;
 
-                    // For example, halfway through the third of 4 files gives 12 + 50 = 62.
-                    int percentage = (int)(oneFilePercentage * total / fileLength) + currentPercentage;
+                    // For example, halfway through the third of 4 files gives (2 + 0.5) * 100 / 4 = 62, and
+                    // the last byte of the last file gives 100.
+                    int percentage = (int)((index - 1 + (double)total / fileLength) * 100 / files.Count);
                     if (nextPercentage != percentage)
                     {
                         nextPercentage = Math.Min(100, percentage);
@@ -621,7 +621,8 @@ namespace Mivolix.DocumentCapture.Action
             dic.Add("AccessToken", () =>
             {
                 var text = reader.ReadElementContentAsString();
-                AccessToken = text;
+                // WriteXml encrypts the token with Secret and writes an empty one as it is.
+                AccessToken = string.IsNullOrEmpty(text) ? text : EncryptUtility.DecryptString(text, Secret);
             });
             dic.Add("Title", () =>
             {
