@@ -78,13 +78,12 @@ namespace Mivolix.DocumentCapture.Action
 
         /// <summary> The headers of a file's part. {0} is its part number within the batch.
         /// </summary>
-        private const string JPGFILETABLE = "--" + BOUNDARY + "\r\n"
-            + "Content-Disposition: form-data; name=\"part{0}\"\r\n"
-            + "Content-Type: image/jpeg\r\n\r\n";
+        private const string FILETABLEHEAD = "--" + BOUNDARY + "\r\n"
+            + "Content-Disposition: form-data; name=\"part{0}\"\r\n";
 
-        private const string PDFFILETABLE = "--" + BOUNDARY + "\r\n"
-            + "Content-Disposition: form-data; name=\"part{0}\"\r\n"
-            + "Content-Type: application/pdf\r\n\r\n";
+        private const string JPGFILETABLE = FILETABLEHEAD + "Content-Type: image/jpeg\r\n\r\n";
+
+        private const string PDFFILETABLE = FILETABLEHEAD + "Content-Type: application/pdf\r\n\r\n";
 
         /// <summary> Written after each file's bytes.
         /// </summary>
