@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using Mivolix.Action;
 using Mivolix.DocumentCapture.Action;
 using Xunit;
@@ -52,6 +53,22 @@ namespace OneNoteAction.Tests
             var loaded = Load();
             Assert.Equal("Scans", loaded.Name);
             Assert.Equal("Receipts", loaded.Title);
+        }
+
+        [Fact]
+        public void ActionWithoutElementsEndsAtItsOwnEndTag()
+        {
+            using (var reader = XmlReader.Create(new StringReader("<Actions><OneNoteAction></OneNoteAction><OneNoteAction /><OneNoteAction><Name>Scans</Name></OneNoteAction></Actions>")))
+            {
+                reader.ReadToDescendant("OneNoteAction");
+                new OneNoteActionImpl().ReadXml(reader);
+                new OneNoteActionImpl().ReadXml(reader);
+                var third = new OneNoteActionImpl();
+                third.ReadXml(reader);
+
+                Assert.Equal("Scans", third.Name);
+                Assert.Equal(XmlNodeType.EndElement, reader.NodeType);
+            }
         }
     }
 }

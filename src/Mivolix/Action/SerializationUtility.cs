@@ -35,8 +35,20 @@ namespace Mivolix.Action
 			// The root's depth is recorded so that a nested element with the same end-tag name
 			// does not end parsing early.
 			var start = reader.Depth;	//	deep
+			// A self-closing root has no end tag: moving past it ends parsing.
+			if (reader.IsEmptyElement)
+			{
+				reader.Read();
+				return;
+			}
 			// Moves from the root start tag onto its first child.
 			reader.Read();
+			// A root with no children stands on its own end tag at once.
+			if (start == reader.Depth && reader.NodeType == XmlNodeType.EndElement)
+			{
+				reader.ReadEndElement();
+				return;
+			}
 
 			while (true)
 			{
