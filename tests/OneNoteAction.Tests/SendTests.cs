@@ -81,6 +81,18 @@ namespace OneNoteAction.Tests
         }
 
         [Fact]
+        public void FileHeldOpenForReadingIsSent()
+        {
+            var action = ActionWith(new[] { "a.jpg" });
+            using (File.OpenRead(Path.Combine(folder, "a.jpg")))
+            {
+                action.DoAction();
+            }
+
+            AssertStored("a.jpg", "1", "part1.jpg");
+        }
+
+        [Fact]
         public void EveryThirtyFilesStartANewPageNumberedOn()
         {
             ActionWith(Enumerable.Range(1, 61).Select(n => n + ".jpg")).DoAction();

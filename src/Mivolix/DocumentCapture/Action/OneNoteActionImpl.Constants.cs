@@ -70,7 +70,7 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         private const string JPGHEADERSTRING = "<img src=\"name:part{0}\" alt=\"{1} {2}\" />\r\n";
 
-        /// <summary> A PDF attachment. {0} is the file name, {1} its part number within the batch.
+        /// <summary> A PDF attachment. {0} is the escaped file name, {1} its part number within the batch.
         /// </summary>
         private const string PDFFRAGMENTSTRING = "<object data-attachment=\"{0}\" data=\"name:part{1}\" type=\"application/pdf\" />\r\n";
 

@@ -54,6 +54,10 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         private ProgressChangedEventHandler progressChanged;
 
+        /// <summary> The failure of the sign-in thread, which DoAction throws once it has ended.
+        /// </summary>
+        private Exception signInError;
+
         #endregion
 
         #region コンストラクタ
@@ -220,7 +224,7 @@ namespace Mivolix.DocumentCapture.Action
                 progressChanged(this, new ProgressChangedEventArgs(nextPercentage, this));
             }
 
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 long fileLength = fs.Length;
                 long total = 0;
@@ -249,10 +253,10 @@ namespace Mivolix.DocumentCapture.Action
         private static StringBuilder CreateMimeMessageHeadersForUploadFiles(string[] filenames, string title, int index)
         {
             int i = 1;
-            // The title is XML-escaped because it is inserted into markup, and the timestamp uses
-            // the invariant culture.
+            // The title is XML-escaped because it is inserted into markup, and the timestamp is UTC
+            // in the invariant culture.
             StringBuilder temp = new StringBuilder(string.Format(CultureInfo.InvariantCulture, PRESENTATIONHEAD,
-                SecurityElement.Escape(title), DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)));
+                SecurityElement.Escape(title), DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)));
 
             //  明示的に+1としているソースコードは少々気になるが、0をセットした場合と分けて記述したほうがソースが複雑にならないので+1としている。
             string imageRefName = Resources.GetPageLabel();
@@ -264,7 +268,7 @@ namespace Mivolix.DocumentCapture.Action
                     // PDF parts are numbered by i within the batch. Image names use index + i so
                     // that they stay distinct across batches.
                     temp.Append(
-                        string.Format(CultureInfo.InvariantCulture, PDFFRAGMENTSTRING, Path.GetFileName(filename), i));
+                        string.Format(CultureInfo.InvariantCulture, PDFFRAGMENTSTRING, SecurityElement.Escape(Path.GetFileName(filename)), i));
                 }
                 else
                 {
@@ -379,8 +383,8 @@ namespace Mivolix.DocumentCapture.Action
         }
 
         /// <summary>
-        /// Thread entry point for sign-in. Every exception is dropped here, including the cancel
-        /// thrown by the dialog, so DoAction carries on with whatever token is already set.
+        /// Thread entry point for sign-in. Every exception, including the cancel thrown by the
+        /// dialog, is kept in signInError for DoAction to throw.
         /// </summary>
         [STAThread]
         void GetAccessToken(object stateInfo)
@@ -389,9 +393,9 @@ namespace Mivolix.DocumentCapture.Action
             {
                 ((OneNoteActionImpl)stateInfo).GetAccessToken();
             }
-            catch (Exception)
+            catch (Exception e)
            {
-                
+                signInError = e;
             }
         }
         /// <summary> アクションを実行します。
@@ -403,6 +407,7 @@ namespace Mivolix.DocumentCapture.Action
             {
                 if (CanLogin() == false)
                 {
+                    signInError = null;
 					try
 				    {
 						// The WebBrowser control needs an STA thread, so sign-in runs on its own
@@ -416,7 +421,10 @@ namespace Mivolix.DocumentCapture.Action
                     catch
                     {
                     }
-
+                    if (signInError != null)
+                    {
+                        throw signInError;
+                    }
                 }
                 // A batch is sent before adding a file when that file would push the batch past 69
                 // MB, or when 30 files are already queued. A single file over the limit is still
