@@ -19,8 +19,8 @@ namespace Mivolix.Action
         /// </summary>
         private static void CreateKeyAndIV(string passwordString, int keyBitLength, out byte[] keyByte, int ivBitLength, out byte[] iVByte)
         {
-            var passwordByte = Encoding.UTF8.GetBytes("$MIVOLIX-DOCUMENT-CAPTURE2#");
-            var rfc2898 = new Rfc2898DeriveBytes(passwordString, passwordByte);
+            var saltByte = Encoding.UTF8.GetBytes("$MIVOLIX-DOCUMENT-CAPTURE2#");
+            var rfc2898 = new Rfc2898DeriveBytes(passwordString, saltByte);
 
             // Changing the salt or the iteration count makes everything encrypted before the
             // change undecryptable.
@@ -53,7 +53,7 @@ namespace Mivolix.Action
                     // Disposing the CryptoStream writes the final padded block, so the destination
                     // stream must still be open at that point. The nesting of the using blocks
                     // guarantees this.
-                    using (var crpyoStream = new CryptoStream(destFileStream, encryptor, CryptoStreamMode.Write))
+                    using (var cryptoStream = new CryptoStream(destFileStream, encryptor, CryptoStreamMode.Write))
                     {
                         using (var srcFileStream = new FileStream(srcFilePath, FileMode.Open, FileAccess.Read))
                         {
@@ -62,7 +62,7 @@ namespace Mivolix.Action
 
                             while ((readSize = srcFileStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                crpyoStream.Write(buffer, 0, readSize);
+                                cryptoStream.Write(buffer, 0, readSize);
                             }
                         }
                     }
@@ -156,7 +156,7 @@ namespace Mivolix.Action
                 {
                     ICryptoTransform encryptor = rijndael.CreateEncryptor();
 
-                    using (var crpyoStream = new CryptoStream(encryptedMemStream, encryptor, CryptoStreamMode.Write))
+                    using (var cryptoStream = new CryptoStream(encryptedMemStream, encryptor, CryptoStreamMode.Write))
                     {
                         using (var unEncryptedMemStream = new MemoryStream(Encoding.UTF8.GetBytes(unEncryptedString)))
                         {
@@ -165,7 +165,7 @@ namespace Mivolix.Action
 
                             while ((readSize = unEncryptedMemStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                crpyoStream.Write(buffer, 0, readSize);
+                                cryptoStream.Write(buffer, 0, readSize);
                             }
                         }
                     }
