@@ -42,9 +42,7 @@ namespace Mivolix.Action
             XmlSerializer loader = new XmlSerializer(typeof(OneNoteActionImpl));
             using (var reader = new StreamReader(fileName))
             {
-                OneNoteActionImpl query = loader.Deserialize(reader) as OneNoteActionImpl;
-                return query;
-
+                return loader.Deserialize(reader) as OneNoteActionImpl;
             }
 
         }

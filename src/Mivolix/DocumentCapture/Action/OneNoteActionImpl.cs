@@ -610,12 +610,10 @@ namespace Mivolix.DocumentCapture.Action
             var dic = new Dictionary<String, XmlElementFoundEventHandler>();
             // Version defaults to 1.0.0 when the element is absent; it is parsed but not used
             // otherwise here.
-            var parser = new Version("1.0.0");
+            var version = new Version("1.0.0");
             dic.Add("Version", () =>
             {
-                var text = reader.ReadElementContentAsString();
-                parser = new Version(text);
-
+                version = new Version(reader.ReadElementContentAsString());
             });
             dic.Add("Name", () =>
             {
