@@ -48,7 +48,7 @@ namespace Mivolix.DocumentCapture.Action
 
         private const string POST = "POST";
         private const string GET = "GET";
-        private const string AUTHORIZTION = "Authorization";
+        private const string AUTHORIZATION = "Authorization";
         private const string BEARER = "Bearer ";
 
         private const string BOUNDARY = "MivolixOneNoteActionBoundary7c4e2a9f";
@@ -74,7 +74,7 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         private const string PDFFRAGMENTSTRING = "<object data-attachment=\"{0}\" data=\"name:part{1}\" type=\"application/pdf\" />\r\n";
 
-        private const string MMEFOOT = "</body>\r\n</html>\r\n";
+        private const string PRESENTATIONFOOT = "</body>\r\n</html>\r\n";
 
         /// <summary> The headers of a file's part. {0} is its part number within the batch.
         /// </summary>

@@ -141,7 +141,7 @@ namespace Mivolix.DocumentCapture.Action
                 i++;
             }
 
-            string boundary = CreateMimeMessageBoundaryForUploadFiles();
+            string boundaryEnd = CreateMimeMessageBoundaryForUploadFiles();
             string mimeMessage = parts.ToString();            //  MIMEメッセージの作成。
             byte[] messageByte = Encoding.UTF8.GetBytes(mimeMessage);
 
@@ -153,13 +153,13 @@ namespace Mivolix.DocumentCapture.Action
             }
 
             //  フッタの部分を作る。
-            byte[] annexA = Encoding.UTF8.GetBytes(boundary);
-            byte[] boundaryBytes = Encoding.UTF8.GetBytes(MIMESEPARATOR);
+            byte[] boundaryEndBytes = Encoding.UTF8.GetBytes(boundaryEnd);
+            byte[] separatorBytes = Encoding.UTF8.GetBytes(MIMESEPARATOR);
 
             // ContentLength must equal exactly the bytes written below. For example, a 500-byte
             // header, two 80-byte part lines, files of 1000 and 2000 bytes, a 40-byte footer and a
             // 4-byte separator give 500+160+3000+40+8 = 3708.
-            request.ContentLength = messageByte.Length + headerLength + fileLength + annexA.Length + (boundaryBytes.Length * (i - 1));
+            request.ContentLength = messageByte.Length + headerLength + fileLength + boundaryEndBytes.Length + (separatorBytes.Length * (i - 1));
 
             // データ送信の開始
             using (Stream reqStream = request.GetRequestStream())
@@ -180,10 +180,10 @@ namespace Mivolix.DocumentCapture.Action
                     {
                         return;
                     }
-                    reqStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                    reqStream.Write(separatorBytes, 0, separatorBytes.Length);
                     i++;
                 }
-                reqStream.Write(annexA, 0, annexA.Length);
+                reqStream.Write(boundaryEndBytes, 0, boundaryEndBytes.Length);
             }
 
             //--------------------
@@ -255,7 +255,7 @@ namespace Mivolix.DocumentCapture.Action
             int i = 1;
             // The title is XML-escaped because it is inserted into markup, and the timestamp is UTC
             // in the invariant culture.
-            StringBuilder temp = new StringBuilder(string.Format(CultureInfo.InvariantCulture, PRESENTATIONHEAD,
+            StringBuilder headers = new StringBuilder(string.Format(CultureInfo.InvariantCulture, PRESENTATIONHEAD,
                 SecurityElement.Escape(title), DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)));
 
             //  明示的に+1としているソースコードは少々気になるが、0をセットした場合と分けて記述したほうがソースが複雑にならないので+1としている。
@@ -267,18 +267,18 @@ namespace Mivolix.DocumentCapture.Action
                 {
                     // PDF parts are numbered by i within the batch. Image names use index + i so
                     // that they stay distinct across batches.
-                    temp.Append(
+                    headers.Append(
                         string.Format(CultureInfo.InvariantCulture, PDFFRAGMENTSTRING, SecurityElement.Escape(Path.GetFileName(filename)), i));
                 }
                 else
                 {
-                    temp.Append(string.Format(CultureInfo.InvariantCulture, IMAGEFRAGMENTSTRING, imageRefName, index + i));
-                    temp.Append(string.Format(CultureInfo.InvariantCulture, JPGHEADERSTRING, i, imageRefName,index + i));
+                    headers.Append(string.Format(CultureInfo.InvariantCulture, IMAGEFRAGMENTSTRING, imageRefName, index + i));
+                    headers.Append(string.Format(CultureInfo.InvariantCulture, JPGHEADERSTRING, i, imageRefName,index + i));
                 }
                 i++;
             }
-            temp.Append(MMEFOOT);
-            return temp;
+            headers.Append(PRESENTATIONFOOT);
+            return headers;
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace Mivolix.DocumentCapture.Action
             request.Method = POST;
             request.ContentType = MULTIPART;
             // The access token goes in the Authorization header as a bearer value.
-            request.Headers.Add(AUTHORIZTION, BEARER + AccessToken);
+            request.Headers.Add(AUTHORIZATION, BEARER + AccessToken);
 
             //  接続の終了の指示
             request.KeepAlive = false;
