@@ -216,8 +216,7 @@ namespace Mivolix.DocumentCapture.Action
 
             // Progress spans all files in every batch. With 4 files, the third file starts at 50
             // and each file covers 25 points.
-            int currentPercentage = (index - 1) * 100 / files.Count;
-            int nextPercentage = currentPercentage;
+            int nextPercentage = (index - 1) * 100 / files.Count;
 
             if (progressChanged != null)
             {
@@ -260,7 +259,6 @@ namespace Mivolix.DocumentCapture.Action
 
             //  明示的に+1としているソースコードは少々気になるが、0をセットした場合と分けて記述したほうがソースが複雑にならないので+1としている。
             string imageRefName = Resources.GetPageLabel();
-            i = 1;
             foreach (string filename in filenames)
             {
                 if (System.IO.Path.GetExtension(filename).ToUpperInvariant() == ".PDF")
