@@ -120,9 +120,7 @@ namespace OneNoteAction
 
                 // The substring is taken from the original URL, not the lower-cased one, so the
                 // token keeps its case. It starts at the '#', after which ParseQueryString reads.
-                var accessToken = url.ToString().Substring("https://login.microsoftonline.com/common/oauth2/nativeclient".Length );
-                    accessToken = ParseQueryString(accessToken)["access_token"];
-                AccessToken = accessToken;
+                AccessToken = ParseQueryString(url.ToString().Substring("https://login.microsoftonline.com/common/oauth2/nativeclient".Length))["access_token"];
                 isParse = true;
             }
         }
